@@ -181,6 +181,7 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
             while (responses.Count > 0)
             {
                 IResponse res = responses.Dequeue();
+                LogResponse(res);
                 // Beam validation events only update the instrument's Beam property and never
                 // reach the returned queue.
                 if (res.IsBeamValidationEvent)
@@ -483,12 +484,12 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
         {
             if (response.IsCompleted)
             {
-                // The stored reports are replaced only on a successful parse. Completed responses
-                // return false even when they parse, unlike the other handlers.
+                // The stored reports are replaced only on a successful parse.
                 if (InstrumentCmdParser.ParseGetInstrumentReportResponse(response.ResponseString, out List<ReportData> reportsList))
                 {
                     _reportsList.Clear();
                     _reportsList.AddRange(reportsList);
+                    return true;
                 }
             }
             else

@@ -39,9 +39,7 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
 
         public override IExecutableStep CreateExecutableStep(IProtocolStep domainStep, uint defaultTimer, uint currentIteration = 0)
         {
-            // This calls itself with the same arguments, so every call recurses until the stack
-            // overflows.
-            return CreateExecutableStep(domainStep, defaultTimer, currentIteration);
+            return null;
         }
 
         public override IExecutableStep CreateExecutableLoopStep(IProtocolStep measurementStep, uint defaultTimer, IProtocolStep kineticLoopStep = null, IProtocolStep wellLoopStep = null, IEnumerable<IProtocolStep> dispenseSteps = null)

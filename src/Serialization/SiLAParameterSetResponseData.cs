@@ -26,6 +26,43 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument.Serialization
         }
     }
 
+    /// <summary>
+    /// One named parameter; Item holds its value and ItemElementName says which element carries it.
+    /// </summary>
+    [System.SerializableAttribute()]
+    public class SiLAParameter
+    {
+        [XmlElement("Boolean", typeof(bool))]
+        [XmlElement("Byte", typeof(sbyte))]
+        [XmlElement("DateTime", typeof(DateTime))]
+        [XmlElement("Duration", typeof(string), DataType = "duration")]
+        [XmlElement("Float32", typeof(float))]
+        [XmlElement("Float64", typeof(double))]
+        [XmlElement("Int32", typeof(int))]
+        [XmlElement("Int64", typeof(long))]
+        [XmlElement("Short", typeof(short))]
+        [XmlElement("String", typeof(string))]
+        [XmlElement("unsignedByte", typeof(byte))]
+        [XmlElement("unsignedInt", typeof(uint))]
+        [XmlElement("unsignedLong", typeof(ulong))]
+        [XmlElement("unsignedShort", typeof(ushort))]
+        [XmlElement("xmlDocument", typeof(System.Xml.XmlDocument))]
+        [XmlChoiceIdentifier("ItemElementName")]
+        public object Item { get; set; }
+
+        [XmlIgnore]
+        public ItemChoiceType ItemElementName { get; set; }
+
+        [XmlAttribute("name")]
+        public string Name { get; set; }
+
+        [XmlAttribute("parameterType")]
+        public AllowedType ParameterType { get; set; }
+
+        [XmlIgnore]
+        public bool ParameterTypeSpecified { get; set; }
+    }
+
     public enum AllowedType
     {
         String,
