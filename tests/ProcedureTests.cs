@@ -55,9 +55,9 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument.Tests
             Assert.Empty(read.deleted);
 
             rig.Events.Clear();
-            var commands = rig.Mapper.ExecuteInstrumentProcedure(new DefineFilterPairsProcedure { UpdateToInstrument = false });
-            rig.AnswerAll(commands, 1, InstrumentCmdParser.CreateConfigurationPayload(new[] { Rig.Pair(4, 544, 4, 590) }, new uint[] { 1 }));
-            Assert.Equal(new[] { "GetConfiguration" }, commands.Select(Rig.Name));
+            var command = rig.Mapper.ExecuteInstrumentProcedure(new DefineFilterPairsProcedure { UpdateToInstrument = false }).Single();
+            Assert.Equal("GetConfiguration", Rig.Name(command));
+            rig.Answer(command, 1, InstrumentCmdParser.CreateConfigurationPayload(new[] { Rig.Pair(4, 544, 4, 590) }, new uint[] { 1 }));
             Assert.Equal(4, rig.Instrument.FilterPairs.Single().ExcitationPosition);
             Assert.Equal(new[] { "start DefineFilterPairs", "done DefineFilterPairs False 0 " }, rig.Events);
         }

@@ -96,16 +96,6 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument.Tests
             return rig;
         }
 
-        /// <summary>Answers each command of the queue with the same return code and the given payloads.</summary>
-        public void AnswerAll(Queue<IInstrumentCommand> commands, int returnCode = 1, params string[] payloads)
-        {
-            int i = 0;
-            foreach (var command in commands)
-            {
-                Answer(command, returnCode, i < payloads.Length ? payloads[i++] : "");
-            }
-        }
-
         void IInstrumentCommunication.SendCommand(string command) => Sent.Add(command);
 
         string IInstrumentCommunication.GetConnectionParameters() => "test connection";
