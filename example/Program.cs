@@ -20,7 +20,6 @@ namespace Brimerel.MIP.Reader.AscentBase.Example
             + "prime <volume> <dispenser>... | empty <volume> <dispenser>... | plate in | plate out | report | abort | calibrate | "
             + "postincubation | none | run <method> | continue | error <code> | disconnect";
 
-        private static readonly HashSet<IInstrumentCommand> Ran = new HashSet<IInstrumentCommand>();
         private static readonly ManualResetEventSlim HandshakeEnded = new ManualResetEventSlim();
         private static SimulatedReader _reader;
         private static Instrument.Instrument _instrument;
@@ -200,17 +199,13 @@ namespace Brimerel.MIP.Reader.AscentBase.Example
         }
 
         /// <summary>
-        /// Sends the commands in order, skipping one that already ran, and after each runs the queues the mapper put
-        /// in NextCommands. Stops at an error or when a command gets no completion.
+        /// Sends the commands in order, and after each runs the queues the mapper put in NextCommands. Stops at an
+        /// error or when a command gets no completion.
         /// </summary>
         private static bool Run(Queue<IInstrumentCommand> commands)
         {
             foreach (var command in commands)
             {
-                if (!Ran.Add(command))
-                {
-                    continue;
-                }
                 if (!Send((InstrumentCommand)command))
                 {
                     return false;

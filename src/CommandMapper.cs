@@ -66,17 +66,15 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
 
             ICommandInformation currTimeCmdInfo = InstrumentCmdParser.SetCurrentTime(GetNextRequestId(), DateTime.UtcNow);
             var setCurrentTimeCommand = Map(currTimeCmdInfo);
-            cmds.Enqueue(setCurrentTimeCommand);
 
             ICommandInformation getConfigurationCmdInfo =
                 InstrumentCmdParser.CreateGetConfigurationRequest(GetNextRequestId());
             var getConfigurationCommand = Map(getConfigurationCmdInfo);
-            cmds.Enqueue(getConfigurationCommand);
 
             // Handshake steps are chained through the Executed handlers: each command queues the
             // next one only on success, and any error ends the handshake with that status code.
-            // The queue returned below holds all three commands, but the chain decides what runs
-            // next.
+            // The queue returned below holds only the first command, so the chain decides what
+            // runs next.
             descrIdCmd.Executed += (s, e) =>
             {
                 var args = e as InstrumentCmdEventArgs;
@@ -457,8 +455,10 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
                     {
                         // The major version is the text before the first dot, and the minor
                         // version runs up to the next dot or to the end. For example, "3.12.7"
-                        // gives major 3 and minor 12. A version with no dot makes Substring throw,
-                        // and non-numeric parts make Convert throw.
+                        // gives major 3 and minor 12. A version with no dot is all major version
+                        // with minor 0, and non-numeric parts make Convert throw.
+                        if (firmwareVersion.IndexOf(".") < 0)
+                            firmwareVersion += ".0";
                         String strMajorVersion = firmwareVersion.Substring(0, firmwareVersion.IndexOf("."));
                         int minorStart = strMajorVersion.Length + 1;
                         int minorEnd = firmwareVersion.IndexOf(".", minorStart);

@@ -1744,7 +1744,7 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
                 {
                     // The DateTime default is the local current time truncated to seconds, so
                     // missing timestamps sort as "now" among run log entries.
-                    value = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss");
+                    value = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
                 }
                 else if (typeof(T) == typeof(TimeSpan))
                 {

@@ -31,10 +31,12 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument.Tests
         public void HandshakeEndsWithTheIdentificationError()
         {
             var rig = new Rig();
-            rig.Answer(rig.Mapper.Handshake().Peek(), ReturnCodes.ParameterRefused);
+            var commands = rig.Mapper.Handshake();
+            rig.Answer(commands.Dequeue(), ReturnCodes.ParameterRefused);
 
             Assert.Equal($"handshake False 12 {ReturnCodes.GetReplyString(12)}", Assert.Single(rig.Events));
             Assert.False(rig.Instrument.TakingCommands);
+            Assert.Empty(commands);
             Assert.Empty(rig.Mapper.NextCommands);
         }
 

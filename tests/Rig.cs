@@ -82,7 +82,7 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument.Tests
         /// <summary>A successful handshake with the given configuration.</summary>
         public void Connect(IEnumerable<FilterPair> pairs = null, string firmware = "3.12.7", params uint[] dispensers)
         {
-            Answer(Mapper.Handshake().Peek(), 1, InstrumentCmdParser.CreateDeviceDescriptionResponsePayload(firmware, "maker", "reader", "SN1"));
+            Answer(Mapper.Handshake().Single(), 1, InstrumentCmdParser.CreateDeviceDescriptionResponsePayload(firmware, "maker", "reader", "SN1"));
             Answer(Mapper.NextCommands.Dequeue().Single(), 1);
             Answer(Mapper.NextCommands.Dequeue().Single(), 1, InstrumentCmdParser.CreateConfigurationPayload(pairs ?? new FilterPair[0], dispensers));
         }
