@@ -137,7 +137,7 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
                 // The set temperature is kept in tenths of a degree, so 370 is sent as 37.0. A
                 // value of zero or below sends 0.0, which switches the heating off.
                 if (AscentInstrument.GetInstrument().IncubatorSetTemperature > 0)
-                    value = Convert.ToDouble(AscentInstrument.IncubatorSetTemperature / 10.0);
+                    value = AscentInstrument.IncubatorSetTemperature / 10.0;
                 var cmd = Map(InstrumentCmdParser.SetTemperature(GetNextRequestId(), value));
                 cmds.Enqueue(cmd);
             }
@@ -626,7 +626,7 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
             // The procedure carries tenths of a degree, so 375 becomes 37.5. Storing (int)(value *
             // 10) gives 375 again, and it is copied to both instrument objects so
             // PostHandshakeCommands restores the same value after reconnecting.
-            double value = Convert.ToDouble(((ExtraDataUpdateProcedure)procedure).IncubatorSetTemperature / 10.0);
+            double value = ((ExtraDataUpdateProcedure)procedure).IncubatorSetTemperature / 10.0;
             AscentInstrument.IncubatorSetTemperature = (int)(value * 10);
             AscentInstrument.GetInstrument().IncubatorSetTemperature  = AscentInstrument.IncubatorSetTemperature;
 

@@ -188,7 +188,7 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
 					Id = Guid.NewGuid(),
 					Type = FilterContainerType.Excitation,
 					Shape = FilterContainerShape.Railshape,
-					NumSlots = System.Convert.ToInt32(8)
+					NumSlots = 8
 				};
 				instrumentModule.FilterContainers.Add(filterContainerEx);
 
@@ -197,7 +197,7 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
 					Id = Guid.NewGuid(),
 					Type = FilterContainerType.Emission,
 					Shape = FilterContainerShape.Railshape,
-					NumSlots = System.Convert.ToInt32(fluoroTurretOrRailFilterLimit) // Rail holds up to 6 fluorescence filters and up to 8 luminescence filters. Turret holds up to 8 fluorescence filters and 0 luminescence filters
+					NumSlots = fluoroTurretOrRailFilterLimit // Rail holds up to 6 fluorescence filters and up to 8 luminescence filters. Turret holds up to 8 fluorescence filters and 0 luminescence filters
 				};
 				instrumentModule.FilterContainers.Add(filterContainerEm);
 
@@ -383,7 +383,7 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
 		{
 			// Only the code is used for the lookup; the isError, isWarning and prefix flags have
 			// no effect.
-			return ReturnCodes.GetReplyString(Convert.ToInt32(errorCode));
+			return ReturnCodes.GetReplyString(errorCode);
 		}
 
 		public override void InstrumentAsyncProcedureeProgress(InstrumentAsyncProcedures procedure, bool isError, int completionStatusCode)

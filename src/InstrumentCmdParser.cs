@@ -335,12 +335,11 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
 
                 // The expected shape is root, then channel elements, then item elements; only the
                 // grandchildren of the root are turned into responses. Items placed directly under
-                // the root are ignored. The cast to XmlNode in the loop is needed because
-                // ChildNodes enumerates as object.
-                foreach (var child in xmlDocument.DocumentElement.ChildNodes)
+                // the root are ignored.
+                foreach (XmlNode channel in xmlDocument.DocumentElement.ChildNodes)
                 {
                     // Process DataChannels
-                    foreach (XmlNode node in ((XmlNode)child).ChildNodes)
+                    foreach (XmlNode node in channel.ChildNodes)
                     {
                         // Create new instance to initialise all values with nulls
                         // Set request Id used for this command
