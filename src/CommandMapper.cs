@@ -43,9 +43,8 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
         public override IInstrumentCommand Map(ICommandInformation cmdInfo)
         {
             // Every command has a fixed 20000 ms timeout, regardless of the command type.
-            var cmd = new InstrumentCommand(cmdInfo, () => Instrument.SendCommand(cmdInfo.CommandString), 20000)
+            return new InstrumentCommand(cmdInfo, () => Instrument.SendCommand(cmdInfo.CommandString), 20000)
             {IsBlocking = cmdInfo.IsBlocking};
-            return cmd;
         }
 
         public override Queue<IInstrumentCommand> GetEak()
@@ -351,8 +350,7 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
                                                                    procedure.SkipFilterValidation);
             }
 
-            IEnumerable<FilterPair> allteredFilters = AscentInstrument.FilterPairs.ToList();
-            return InstrumentCmdParser.ValidateFilters(nextRequestId, allteredFilters);
+            return InstrumentCmdParser.ValidateFilters(nextRequestId, AscentInstrument.FilterPairs.ToList());
         }
 
         private Queue<IInstrumentCommand> Prime(PrimeProcedure procedure)

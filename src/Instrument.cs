@@ -71,15 +71,14 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
 		/// </summary>
 		public override Platform.Domain.Instrument GetInstrument()
 		{
-			Platform.Domain.Instrument instrument = null;
 			// lock the configuration for at least 1 second for reading the operational
 			// configuration during the creation of the static instrument model.
 			if (!WaitConfigLock(1000))
 			{
-				return instrument;
+				return null;
 			}
 
-			instrument = new Platform.Domain.Instrument
+			var instrument = new Platform.Domain.Instrument
 			{
 				Id = Guid.NewGuid(),
 				Name = Name,

@@ -241,12 +241,7 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
         /// <returns>Severity based on return code.</returns>
         public static Severity ParseSeverity(int retCode)
         {
-            int ignoredCompletionStatus;
-            bool ignoredIsExecuting;
-            bool ignoredIsCompleted;
-            bool isError;
-            bool isWarning;
-            ParseReturnCode(retCode, out ignoredCompletionStatus, out ignoredIsExecuting, out ignoredIsCompleted, out isError, out isWarning);
+            ParseReturnCode(retCode, out _, out _, out _, out bool isError, out bool isWarning);
             if (isError)
             {
                 return Severity.Error;
@@ -349,8 +344,7 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
                             CommandString = cmd,
                             RequestId = reqId
                         };
-                        string key = node.Name;
-                        switch (key)
+                        switch (node.Name)
                         {
                             case "DataRow":
                                 {
@@ -1036,10 +1030,7 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
                         }
 
                         // Read filters here
-                        var filterList = new List<FilterPair>();
-                        var delFilterList = new List<FilterPair>();
-                        var scalingFactorList = new List<FilterPair>();
-                        GetFilters(innerXml, out filterList, out scalingFactorList, out delFilterList);
+                        GetFilters(innerXml, out var filterList, out var scalingFactorList, out var delFilterList);
                         if (filterList.Any())
                         {
                             filterPairsList.AddRange(filterList);
@@ -1217,8 +1208,6 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
         /// <returns>Instrument command information.</returns>
         public static ICommandInformation SetTemperature(int reqId, double temperature)
         {
-            var commandXml = string.Empty;
-
             // The temperature is sent as a Float64 parameter through SetParameters. Its response
             // therefore maps to CommandType.SetProcedureParameters, not to a temperature command
             // type.
@@ -1226,7 +1215,7 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
             var cmdString = ParseToParameterSetPayload(parameter);
 
             string commandAsString = "SetParameters";
-            commandXml = AscentMessageParser.ParseAscentCommandToString(commandAsString, reqId, cmdString);
+            string commandXml = AscentMessageParser.ParseAscentCommandToString(commandAsString, reqId, cmdString);
 
             return CommandInformation(commandAsString, reqId, commandXml);
         }
@@ -1308,13 +1297,12 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
         public static ICommandInformation SelectDispensers(int reqId, IEnumerable<uint> dispensers)
         {
             string commandAsString = "SetParameters";
-            string commandXml = string.Empty;
 
             // Dispenser selection uses the same SetParameters command as the temperature, inside a
             // Dispensers xmlDocument parameter.
             var dispensersXml = Helpers.ConvertToXmlSelectDispensers(dispensers);
             var cmdString = ParseToParameterSetPayload(CreateSiLaParameterXmlPayload("Dispensers", dispensersXml));
-            commandXml = AscentMessageParser.ParseAscentCommandToString(commandAsString, reqId, cmdString);
+            string commandXml = AscentMessageParser.ParseAscentCommandToString(commandAsString, reqId, cmdString);
 
             return CommandInformation(commandAsString, reqId, commandXml);
         }
@@ -1419,7 +1407,6 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
         public static ICommandInformation CreatePrimeRequest(int reqId, int volume, int liquidId = 0)
         {
             string commandAsString = "Prime";
-            string commandXml = string.Empty;
 
             var primeParams = new PrimePayload
             {
@@ -1429,7 +1416,7 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
 
             var cmdString = primeParams.SerializeObject();
 
-            commandXml = AscentMessageParser.ParseAscentCommandToString(commandAsString, reqId, cmdString);
+            string commandXml = AscentMessageParser.ParseAscentCommandToString(commandAsString, reqId, cmdString);
 
             return CommandInformation(commandAsString, reqId, commandXml);
         }
@@ -1619,7 +1606,7 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
         /// <returns>SiLA Parameter</returns>
         public static SiLAParameter CreateSiLaParameter(string name, XmlDocument payload)
         {
-            var returnParam = new SiLAParameter
+            return new SiLAParameter
             {
                 Item = payload,
                 Name = name,
@@ -1627,8 +1614,6 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
                 ParameterTypeSpecified = true,
                 ItemElementName = ItemChoiceType.xmlDocument
             };
-
-            return returnParam;
         }
 
         /// <summary>
@@ -1736,8 +1721,7 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
                 }
                 else if (typeof(T) == typeof(Guid))
                 {
-                    Guid guid = Guid.Empty;
-                    value = guid.ToString();
+                    value = Guid.Empty.ToString();
                 }
                 else if (typeof(T) == typeof(DateTime))
                 {
