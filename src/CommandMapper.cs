@@ -59,9 +59,9 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
         public override Queue<IInstrumentCommand> Handshake()
         {
             var cmds = new Queue<IInstrumentCommand>();
-            ICommandInformation dscrIdCmdInfo = InstrumentCmdParser.CreateGetDeviceIdentificationRequest(GetNextRequestId());
-            var descrIdCmd = Map(dscrIdCmdInfo);
-            cmds.Enqueue(descrIdCmd);
+            ICommandInformation deviceIdentificationCmdInfo = InstrumentCmdParser.CreateGetDeviceIdentificationRequest(GetNextRequestId());
+            var deviceIdentificationCmd = Map(deviceIdentificationCmdInfo);
+            cmds.Enqueue(deviceIdentificationCmd);
 
             ICommandInformation currTimeCmdInfo = InstrumentCmdParser.SetCurrentTime(GetNextRequestId(), DateTime.UtcNow);
             var setCurrentTimeCommand = Map(currTimeCmdInfo);
@@ -74,7 +74,7 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
             // next one only on success, and any error ends the handshake with that status code.
             // The queue returned below holds only the first command, so the chain decides what
             // runs next.
-            descrIdCmd.Executed += (s, e) =>
+            deviceIdentificationCmd.Executed += (s, e) =>
             {
                 var args = e as InstrumentCmdEventArgs;
                 if (args != null && args.IsError)
@@ -150,15 +150,15 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
             
             // switch off heating
             const double value = 0.0;
-            var setTemperatureCmdInfo = Map(InstrumentCmdParser.SetTemperature(GetNextRequestId(), value));
+            var setTemperatureCmd = Map(InstrumentCmdParser.SetTemperature(GetNextRequestId(), value));
             
             // stop processing messages after heating is switched off
-            setTemperatureCmdInfo.Executed += (object s, EventArgs e) =>
+            setTemperatureCmd.Executed += (object s, EventArgs e) =>
             {
                 _processMessages = false;
                 Instrument.TakingCommands = false;
             };
-            cmds.Enqueue(setTemperatureCmdInfo);
+            cmds.Enqueue(setTemperatureCmd);
 
             return cmds;
         }

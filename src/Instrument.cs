@@ -202,7 +202,7 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
 
 				foreach (var filterPair in FilterPairs.ToList())
 				{
-					var filterPairX = new FilterPair
+					var modelFilterPair = new FilterPair
 					{
 						Id = Guid.NewGuid(),
 						ExcitationPosition = filterPair.ExcitationPosition,
@@ -214,7 +214,7 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
 						Name = string.Empty,
 						InstallationDate = filterPair.InstallationDate
 					};
-					filterPairContainer.FilterPairs.Add(filterPairX);
+					filterPairContainer.FilterPairs.Add(modelFilterPair);
 
 					var filterEx = new Platform.Domain.Filter()
 					{
@@ -278,7 +278,7 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
 					instrumentModule.FilterContainers.Add(filterContainerEm);
 					foreach (var filterPair in FilterPairs.ToList())
 					{
-						var filterPairX = new FilterPair
+						var modelFilterPair = new FilterPair
 						{
 							Id = Guid.NewGuid(),
 							ExcitationPosition = 0, // may not remove as this property is necessary for devices that have this property filled in 'hardcoded' on startup
@@ -290,7 +290,7 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
 							Name = string.Empty,
 							InstallationDate = filterPair.InstallationDate
 						};
-						filterPairContainer.FilterPairs.Add(filterPairX);
+						filterPairContainer.FilterPairs.Add(modelFilterPair);
 						var filterEm = new Platform.Domain.Filter()
 						{
 							Id = Guid.NewGuid(),

@@ -44,9 +44,9 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
         private const string ATTRIBUTE_WELL_Y = "WellY";
 
         /// <summary>
-        /// The attribute exitation wavelength
+        /// The attribute excitation wavelength
         /// </summary>
-        private const string ATTRIBUTE_EXITATION_WAVELENGTH = "ExWl";
+        private const string ATTRIBUTE_EXCITATION_WAVELENGTH = "ExWl";
 
         /// <summary>
         /// Attribute emission wavelength
@@ -367,7 +367,7 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
 
                                     ParseCmdDataRow(node, out stepId, out plateId, out wellX, out wellY, out exWl, out emWl, out value, out measTime, out multipointX, out multipointY, out reading, out isSaturated);
 
-                                    var measurementD = new MeasurementData
+                                    var measurementData = new MeasurementData
                                     {
                                         StepID = stepId,
                                         PlateId = plateId,
@@ -386,13 +386,13 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
                                     // Any value at or above 3.4e+38, close to the float maximum,
                                     // is marked saturated, whatever the IsSaturated attribute
                                     // says. Saturation is only ever set here, never cleared.
-                                    if (measurementD.MeasurementValue >= 3.4e+38)
+                                    if (measurementData.MeasurementValue >= 3.4e+38)
                                     {
                                         // Ascent can't handle big numbers
-                                        measurementD.Saturation = true;
+                                        measurementData.Saturation = true;
                                     }
 
-                                    response.MeasurementData = measurementD;
+                                    response.MeasurementData = measurementData;
 
                                     break;
                                 }
@@ -516,7 +516,7 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
             // A root with any other name yields no responses at all.
             if (xml.Name.LocalName == "StatusMessage")
             {
-                // Process DataChannels
+                // Process status events
                 foreach (XElement eventElement in xml.Elements())
                 {
                     IResponse response = new BaseResponse
@@ -582,14 +582,14 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
                         case "WarningEvent":
                             // The code attribute is required. Convert.ToInt32 uses the current
                             // culture, and the ToUInt32 below throws on negative codes.
-                            int value2 = Convert.ToInt32(eventElement.Attribute("code").Value);
+                            int warningCode = Convert.ToInt32(eventElement.Attribute("code").Value);
 
-                            Severity severity = ParseSeverity(value2);
+                            Severity severity = ParseSeverity(warningCode);
                             var warnRunLogData = new RunLogData
                             {
                                 Type = MessageType.System,
                                 Severity = severity,
-                                Message = Convert.ToUInt32(value2).ToString(CultureInfo.InvariantCulture),
+                                Message = Convert.ToUInt32(warningCode).ToString(CultureInfo.InvariantCulture),
                                 Time = response.TimeStamp
                             };
                             response.CommandType = CommandType.Measure;
@@ -634,7 +634,7 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
             plateId = GetAttribute<Guid>(xml, ATTRIBUTE_PLATE_ID);
             wellX = GetAttribute<int>(xml, ATTRIBUTE_WELL_X);
             wellY = GetAttribute<int>(xml, ATTRIBUTE_WELL_Y);
-            exWl = GetAttribute<int>(xml, ATTRIBUTE_EXITATION_WAVELENGTH);
+            exWl = GetAttribute<int>(xml, ATTRIBUTE_EXCITATION_WAVELENGTH);
             emWl = GetAttribute<int>(xml, ATTRIBUTE_EMISSION_WAVELENGTH);
             value = GetAttribute<string>(xml, ATTRIBUTE_VALUE);
             measTime = GetAttribute<int>(xml, ATTRIBUTE_MEASUREMENT_TIME);
@@ -843,9 +843,9 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
             // right after it.
             if (siLAResponseData != null && siLAResponseData.Items != null && siLAResponseData.Items.Any())
             {
-                foreach (var dataChannels in siLAResponseData.Items)
+                foreach (var item in siLAResponseData.Items)
                 {
-                    var siLaParameterSet = dataChannels as SiLAParameterSet;
+                    var siLaParameterSet = item as SiLAParameterSet;
                     if (siLaParameterSet != null && siLaParameterSet.Parameter != null && siLaParameterSet.Parameter.Any())
                     {
                         foreach (var parameter in siLaParameterSet.Parameter)
@@ -1021,12 +1021,12 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
                         var innerXml = XElement.Parse(((XmlDocument)parameter.Item).InnerXml);
 
                         // Read Dispenser ids here
-                        var dispenserparams = GetDispensersFromXml(innerXml);
+                        var dispenserParams = GetDispensersFromXml(innerXml);
                         // The Any() check is redundant with AddRange, but harmless: empty results
                         // leave the lists unchanged.
-                        if (dispenserparams.Any())
+                        if (dispenserParams.Any())
                         {
-                            dispenserList.AddRange(dispenserparams);
+                            dispenserList.AddRange(dispenserParams);
                         }
 
                         // Read filters here
@@ -1047,10 +1047,10 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
                         }
 
                         // Read time here
-                        var timeDerails = GetTime(innerXml);
-                        if (timeDerails.Item1)
+                        var timeDetails = GetTime(innerXml);
+                        if (timeDetails.Item1)
                         {
-                            timeSettings = timeDerails;
+                            timeSettings = timeDetails;
                         }
                     }
                 }
@@ -1262,9 +1262,9 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
             SiLAResponseData siLAResponseData = responseXml.FromXml<SiLAResponseData>();
             if (siLAResponseData != null && siLAResponseData.Items != null && siLAResponseData.Items.Any())
             {
-                foreach (var dataChannels in siLAResponseData.Items)
+                foreach (var item in siLAResponseData.Items)
                 {
-                    var siLaParameterSet = dataChannels as SiLAParameterSet;
+                    var siLaParameterSet = item as SiLAParameterSet;
                     if (siLaParameterSet != null && siLaParameterSet.Parameter != null && siLaParameterSet.Parameter.Any())
                     {
                         foreach (var parameter in siLaParameterSet.Parameter)
@@ -1321,13 +1321,13 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
             var siLaParameterSet = strCmd.FromXml<SiLAParameterSet>();
             if (siLaParameterSet != null && siLaParameterSet.Parameter != null && siLaParameterSet.Parameter.Any())
             {
-                foreach (var paramSet in siLaParameterSet.Parameter)
+                foreach (var parameter in siLaParameterSet.Parameter)
                 {
                     // If several Dispensers parameters are present, the last one replaces the
                     // earlier ones. The result is not merged.
-                    if (paramSet.Name.Equals("Dispensers", StringComparison.InvariantCultureIgnoreCase))
+                    if (parameter.Name.Equals("Dispensers", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        dispensers = ParseDispenserSelection(XElement.Parse(((XmlDocument)paramSet.Item).InnerXml));
+                        dispensers = ParseDispenserSelection(XElement.Parse(((XmlDocument)parameter.Item).InnerXml));
                     }
                 }
             }
@@ -1617,7 +1617,7 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
         }
 
         /// <summary>
-        /// Convers a SilaParameter into a XML formatted data response package. (SilaParameterSet - ResponseData)
+        /// Converts a SilaParameter into a XML formatted data response package. (SilaParameterSet - ResponseData)
         /// </summary>
         /// <param name="parameter">The parameter.</param>
         /// <returns>SiLA Parameter XML</returns>
@@ -1630,7 +1630,7 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
         }
 
         /// <summary>
-        /// Convers a SilaParameter into a XML formatted parameter set package.
+        /// Converts a SilaParameter into a XML formatted parameter set package.
         /// </summary>
         /// <param name="parameter">The parameter.</param>
         /// <returns>SiLA Parameter XML</returns>
@@ -1643,16 +1643,16 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
         }
 
         /// <summary>
-        /// Convers a SilaParameterSet into a XML formatted data response package. (SilaParameterSet - ResponseData)
+        /// Converts a SilaParameterSet into a XML formatted data response package. (SilaParameterSet - ResponseData)
         /// </summary>
         /// <param name="parameterSet">The parameter set.</param>
-        /// <returns>Siparameter XML</returns>
+        /// <returns>SiLA Parameter XML</returns>
         public static string ParseToResponseDataPayload(SiLAParameterSet parameterSet)
         {
-            SiLAResponseData Response = new SiLAResponseData();
-            Response.Items = new object[] { parameterSet };
+            SiLAResponseData responseData = new SiLAResponseData();
+            responseData.Items = new object[] { parameterSet };
 
-            return Response.SerializeObject();
+            return responseData.SerializeObject();
         }
 
         #endregion Commands - General Utilities
@@ -1749,15 +1749,15 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
 
         private static TimeSpan GetAttribute(XmlNode xml, string attributeName)
         {
-            TimeSpan dateValue = new TimeSpan();
+            TimeSpan duration = new TimeSpan();
             XmlNode node = xml.Attributes.GetNamedItem(attributeName);
             // A missing attribute gives TimeSpan.Zero.
             if (node != null)
             {
-                dateValue = Statics.TranslateSOAPDurationToTimeSpan(node.Value);
+                duration = Statics.TranslateSOAPDurationToTimeSpan(node.Value);
             }
 
-            return dateValue;
+            return duration;
         }
 
         #endregion

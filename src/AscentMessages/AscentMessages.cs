@@ -226,12 +226,12 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument.AscentMessages
             // It's either a StatusEvent or a ResponseEvent Note either could have an XmlPayload in the responseXml.
             if(messageType == MessageTypes.ResponseEvent)
             {
-                var responseClass = JsonConvert.DeserializeObject<AscentResponseEvent>(response);
+                var responseEvent = JsonConvert.DeserializeObject<AscentResponseEvent>(response);
 
-                command         = responseClass.CommandName;
-                requestId       = responseClass.RequestId;
-                returnCode      = responseClass.ReturnCode;
-                responseXml     = responseClass.EventXml; // May be null if normal not DataEvent or StatusEvent
+                command         = responseEvent.CommandName;
+                requestId       = responseEvent.RequestId;
+                returnCode      = responseEvent.ReturnCode;
+                responseXml     = responseEvent.EventXml; // May be null if normal not DataEvent or StatusEvent
 
                 return true;
             }
@@ -245,18 +245,18 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument.AscentMessages
                 //We need to send OnDataEvent or OnStatusEvent to instrument driver
                 if(messageType == MessageTypes.DataEvent)
                 {
-                    var dataResponseClass = JsonConvert.DeserializeObject<AscentDataEvent>(response);
+                    var dataEvent = JsonConvert.DeserializeObject<AscentDataEvent>(response);
 
-                    responseXml     = dataResponseClass.EventXml;
+                    responseXml     = dataEvent.EventXml;
 
                     return true;
                 }
 
                 if(messageType == MessageTypes.StatusEvent)
                 {
-                    var statusResponseClass = JsonConvert.DeserializeObject<AscentStatusEvent>(response);
+                    var statusEvent = JsonConvert.DeserializeObject<AscentStatusEvent>(response);
 
-                    responseXml     = statusResponseClass.EventXml;
+                    responseXml     = statusEvent.EventXml;
 
                     return true;
                 }
