@@ -280,14 +280,14 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
             // example, 1099 is an error and 1100 is a warning.
             switch (retCode)
             {
-                case 2:
+                case ReturnCodes.Executing:
                     {
                         isExecuting = true;
                         return true;
                     }
 
-                case 3:
-                case 1:
+                case ReturnCodes.Finished:
+                case ReturnCodes.Done:
                     {
                         isCompleted = true;
                         return true;
@@ -296,7 +296,7 @@ namespace Brimerel.MIP.Reader.AscentBase.Instrument
 
             // This test is always true once the switch has not returned, so the final return below
             // is never reached. The method therefore returns true for every input.
-            if (retCode != 2 && retCode != 3 && retCode != 1)
+            if (retCode != ReturnCodes.Executing && retCode != ReturnCodes.Finished && retCode != ReturnCodes.Done)
             {
                 if (retCode < 1100)
                 {
