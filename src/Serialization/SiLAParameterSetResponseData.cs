@@ -1,6 +1,5 @@
 using System;
 using System.Xml.Serialization;
-using Brimerel.MIP.Reader.AscentBase.Instrument.Serialization;
 
 namespace Brimerel.MIP.Reader.AscentBase.Instrument.Serialization
 {
